@@ -168,8 +168,7 @@ namespace Launcher_VELVALOR
                     if (currentFileHash == null || currentFileHash.Hash != savedFileHash.Hash)
                     {
                         if (whiteList == false
-                            || ((currentFileHash == null || currentFileHash.Hash == savedFileHash.Hash || whiteListFile == null)
-                                && (currentFileHash == null || currentFileHash.Hash == savedFileHash.Hash)))
+                            || (currentFileHash == null || currentFileHash.Hash == savedFileHash.Hash || whiteListFile == null))
                         {
                             MainWindow.LogsWriter("Fails '" + gta_sa + savedFileHash.FileName + "' nav izgājis integritātes pārbaudi.");
                             string directory = Path.GetDirectoryName(gta_sa + savedFileHash.FileName);
