@@ -21,9 +21,9 @@ namespace Launcher_VELVALOR
     }
 
     /// <summary>
-    /// Compares local files against a downloaded hash list. Listed files that are missing or
-    /// changed are queued in MainWindow.fileUrls, and unlisted files under the scanned folder are
-    /// deleted.
+    /// Compares local files against a downloaded hash list. Listed files that are missing, or
+    /// changed and not whitelisted, are queued in MainWindow.fileUrls, and unlisted files under
+    /// the scanned folder are deleted.
     /// </summary>
     internal class CheckFiles
     {
