@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -41,7 +42,7 @@ namespace Launcher_VELVALOR
                 var savedFileHashes = await LoadFileHashesFromJson(jsonFilePath);
                 var whiteListFiles = await LoadWhiteListFileFromJson(jsonWhiteList);
 
-                var currentFileHashes = new System.Collections.Generic.List<FileHash>();
+                var currentFileHashes = new List<FileHash>();
                 await ProcessDirectory(directoryPath, currentFileHashes, directoryPath);
 
                 bool integrityCheckPassed = await VerifyIntegrity(savedFileHashes, currentFileHashes, whiteListFiles, whiteList);
@@ -62,14 +63,14 @@ namespace Launcher_VELVALOR
             }
         }
 
-        public static async Task<System.Collections.Generic.List<WhiteListFile>> LoadWhiteListFileFromJson(string jsonFilePath)
+        public static async Task<List<WhiteListFile>> LoadWhiteListFileFromJson(string jsonFilePath)
         {
             try
             {
                 using (var wc = new WebClient())
                 {
                     var fileContent = await wc.DownloadStringTaskAsync(jsonFilePath);
-                    return JsonConvert.DeserializeObject<System.Collections.Generic.List<WhiteListFile>>(fileContent);
+                    return JsonConvert.DeserializeObject<List<WhiteListFile>>(fileContent);
                 }
             }
             catch (Exception ex)
@@ -79,14 +80,14 @@ namespace Launcher_VELVALOR
             }
         }
 
-        public static async Task<System.Collections.Generic.List<FileHash>> LoadFileHashesFromJson(string jsonFilePath)
+        public static async Task<List<FileHash>> LoadFileHashesFromJson(string jsonFilePath)
         {
             try
             {
                 using (var wc = new WebClient())
                 {
                     var fileContent = await wc.DownloadStringTaskAsync(jsonFilePath);
-                    return JsonConvert.DeserializeObject<System.Collections.Generic.List<FileHash>>(fileContent);
+                    return JsonConvert.DeserializeObject<List<FileHash>>(fileContent);
                 }
             }
             catch (Exception ex)
@@ -100,7 +101,7 @@ namespace Launcher_VELVALOR
         /// Files are handled before subfolders, depth first. FileName holds the full path so it can
         /// be compared with the resources path plus a listed name.
         /// </summary>
-        public static async Task ProcessDirectory(string directoryPath, System.Collections.Generic.List<FileHash> fileHashes, string basePath)
+        public static async Task ProcessDirectory(string directoryPath, List<FileHash> fileHashes, string basePath)
         {
             foreach (var filePath in Directory.GetFiles(directoryPath))
             {
@@ -132,7 +133,7 @@ namespace Launcher_VELVALOR
             }
         }
 
-        public static async Task<bool> VerifyIntegrity(System.Collections.Generic.List<FileHash> savedFileHashes, System.Collections.Generic.List<FileHash> currentFileHashes, System.Collections.Generic.List<WhiteListFile> whiteListFiles, bool whiteList = true)
+        public static async Task<bool> VerifyIntegrity(List<FileHash> savedFileHashes, List<FileHash> currentFileHashes, List<WhiteListFile> whiteListFiles, bool whiteList = true)
         {
             try
             {
