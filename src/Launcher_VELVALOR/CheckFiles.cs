@@ -45,16 +45,7 @@ namespace Launcher_VELVALOR
                 var currentFileHashes = new List<FileHash>();
                 await ProcessDirectory(directoryPath, currentFileHashes, directoryPath);
 
-                bool integrityCheckPassed = await VerifyIntegrity(savedFileHashes, currentFileHashes, whiteListFiles, whiteList);
-
-                if (integrityCheckPassed)
-                {
-                    return true;
-                }
-                else
-                {
-                    return false;
-                }
+                return await VerifyIntegrity(savedFileHashes, currentFileHashes, whiteListFiles, whiteList);
             }
             catch (Exception ex)
             {
