@@ -159,8 +159,7 @@ namespace Launcher_VELVALOR
                     // Pārbauda tikai tad, ja failam ir atšķirīgs hash vai tā neeksistē
                     if (currentFileHash == null || currentFileHash.Hash != savedFileHash.Hash)
                     {
-                        if (whiteList == false
-                            || (currentFileHash == null || currentFileHash.Hash == savedFileHash.Hash || whiteListFile == null))
+                        if (whiteList == false || currentFileHash == null || whiteListFile == null)
                         {
                             MainWindow.LogsWriter("Fails '" + gta_sa + savedFileHash.FileName + "' nav izgājis integritātes pārbaudi.");
                             string directory = Path.GetDirectoryName(gta_sa + savedFileHash.FileName);
